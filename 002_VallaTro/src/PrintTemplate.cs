@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+
+namespace VallaTro
+{
+    public class PrintTemplate
+    {
+        public string Name { get; set; } = "New Template";
+        public double CanvasWidth { get; set; } = 1800;
+        public double CanvasHeight { get; set; } = 1200;
+        public List<TemplateLayer> Layers { get; set; } = new List<TemplateLayer>();
+    }
+
+    public class TemplateLayer
+    {
+        public string LayerType { get; set; }
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double Width { get; set; }
+        public double Height { get; set; }
+        public string ImagePath { get; set; }
+    }
+}

@@ -1,0 +1,214 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+
+namespace VallaTro
+{
+    public static class SonyCliBridge
+    {
+        // Set true before calling StartBridge() to use the PTP bridge instead of SDK bridge
+        public static bool UsePtpBridge { get; set; } = false;
+
+        // Set true before calling StartBridge() to use CanonCliBridge.exe (EDSDK)
+        public static bool UseCanonBridge { get; set; } = false;
+
+        private static Process? _sonyProcess;
+
+        // Lock protecting stdin writes so concurrent callers (SFTP upload + user button)
+        // can't interleave characters on the same pipe.
+        private static readonly object _stdinLock = new object();
+
+        // Mutex for starting the bridge so we don't enter it more than once concurrently
+        private static readonly object _startLock = new object();
+
+        // Set to true after liveview_on has been sent so multiple "Connected"
+        // output lines from the PTP bridge don't trigger multiple liveview_on commands.
+        private static bool _liveViewAutoStarted = false;
+
+        public static event Action<string>? OnCameraLog;
+
+        public static void StartBridge()
+        {
+            lock (_startLock)
+            {
+                // Guard against double-call
+                if (_sonyProcess != null && !_sonyProcess.HasExited)
+                {
+                    return;
+                }
+
+                // Kill any lingering bridge processes that might be holding the USB device
+                foreach (string name in new[] { "RemoteCli", "RemoteCliPTP", "CanonCliBridge" })
+                {
+                    foreach (Process lingering in Process.GetProcessesByName(name))
+                    {
+                        try
+                        {
+                            if (!lingering.HasExited)
+                            {
+                                if (!lingering.WaitForExit(2000))
+                                {
+                                    lingering.Kill();
+                                    lingering.WaitForExit(500);
+                                }
+                            }
+                        }
+                        catch { /* ignore */ }
+                    }
+                }
+
+                // Re-check inside the lock after cleanup
+                if (_sonyProcess != null && !_sonyProcess.HasExited)
+                {
+                    return;
+                }
+
+                string appDir = AppDomain.CurrentDomain.BaseDirectory;
+                string sonyDir = Path.Combine(appDir, "SonySDK");
+                string exePath;
+                string workingDir;
+
+                if (UseCanonBridge)
+                {
+                    // Canon: CanonCliBridge.exe must sit beside GarreLix.exe
+                    exePath = Path.Combine(appDir, "CanonCliBridge.exe");
+                    workingDir = appDir;
+                    if (!File.Exists(exePath))
+                    {
+                        OnCameraLog?.Invoke("[VallaTro] ERROR: CanonCliBridge.exe not found. Place it next to GarreLix.exe.");
+                        return;
+                    }
+                }
+                else if (UsePtpBridge)
+                {
+                    // Sony PTP bridge: RemoteCliPTP.exe must sit beside GarreLix.exe
+                    exePath = Path.Combine(appDir, "RemoteCliPTP.exe");
+                    workingDir = appDir;
+                    if (!File.Exists(exePath))
+                    {
+                        OnCameraLog?.Invoke("[VallaTro] ERROR: RemoteCliPTP.exe not found. Place it next to GarreLix.exe.");
+                        return;
+                    }
+                }
+                else
+                {
+                    exePath = Path.Combine(sonyDir, "RemoteCli.exe");
+                    workingDir = sonyDir;
+                    if (!File.Exists(exePath))
+                    {
+                        OnCameraLog?.Invoke("[VallaTro] ERROR: RemoteCli.exe not found in SonySDK folder.");
+                        return;
+                    }
+                }
+
+                _sonyProcess = new Process();
+                _sonyProcess.StartInfo.FileName = exePath;
+                _sonyProcess.StartInfo.WorkingDirectory = workingDir;
+                _sonyProcess.StartInfo.UseShellExecute = false;
+                _sonyProcess.StartInfo.CreateNoWindow = true;
+                _sonyProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                _sonyProcess.StartInfo.RedirectStandardInput = true;
+                _sonyProcess.StartInfo.RedirectStandardOutput = true;
+                _sonyProcess.StartInfo.RedirectStandardError = true;
+
+                _sonyProcess.OutputDataReceived += (s, e) => 
+                {
+                    if (!string.IsNullOrEmpty(e.Data))
+                    {
+                        OnCameraLog?.Invoke(e.Data);
+
+                        // PTP bridge outputs "Connected" once the USB handshake succeeds.
+                        // Auto-start live view so the camera screen shows the live feed.
+                        if (UsePtpBridge && !UseCanonBridge
+                            && e.Data.Trim().Equals("Connected", StringComparison.OrdinalIgnoreCase)
+                            && !_liveViewAutoStarted)
+                        {
+                            _liveViewAutoStarted = true; // prevent duplicates if "Connected" is printed twice
+                            Task.Run(() =>
+                            {
+                                System.Threading.Thread.Sleep(300);
+                                StartLiveView();
+                            });
+                        }
+                    }
+                };
+                _sonyProcess.ErrorDataReceived += (s, e) => 
+                {
+                    // Silently drain stderr so the pipe buffer doesn't fill and block the child.
+                    if (!string.IsNullOrWhiteSpace(e.Data))
+                    {
+                        System.Diagnostics.Debug.WriteLine($"[SonyCliBridge stderr] {e.Data}");
+                    }
+                };
+
+                _sonyProcess.Start();
+                _sonyProcess.BeginOutputReadLine();
+                _sonyProcess.BeginErrorReadLine(); // must drain stderr to avoid pipe deadlock
+                _sonyProcess.StandardInput.AutoFlush = true;
+            }
+        }
+
+        public static void TakePhoto()
+        {
+            if (_sonyProcess != null && !_sonyProcess.HasExited && _sonyProcess.StandardInput != null)
+            {
+                lock (_stdinLock)
+                {
+                    _sonyProcess.StandardInput.WriteLine("shoot");
+                }
+            }
+        }
+
+        public static void StopBridge()
+        {
+            var proc = _sonyProcess;
+            _sonyProcess = null;
+            if (proc == null) return;
+
+            try
+            {
+                if (!proc.HasExited)
+                {
+                    if (proc.StartInfo.RedirectStandardInput && proc.StandardInput != null)
+                    {
+                        lock (_stdinLock) { proc.StandardInput.WriteLine("quit"); }
+                    }
+
+                    if (!proc.WaitForExit(2000))
+                    {
+                        proc.Kill();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Debug.WriteLine($"[SonyCliBridge] StopBridge error: {ex.Message}");
+            }
+            finally
+            {
+                proc.Dispose();
+            }
+
+            _liveViewAutoStarted = false;
+        }
+
+        public static void StartLiveView()
+        {
+            if (_sonyProcess != null && !_sonyProcess.HasExited)
+            {
+                lock (_stdinLock) { _sonyProcess.StandardInput.WriteLine("liveview_on"); }
+                LiveViewStreamer.StartStreaming();
+            }
+        }
+
+        public static void StopLiveView()
+        {
+            if (_sonyProcess != null && !_sonyProcess.HasExited && _sonyProcess.StandardInput != null)
+            {
+                lock (_stdinLock) { _sonyProcess.StandardInput.WriteLine("liveview_off"); }
+                LiveViewStreamer.StopStreaming();
+            }
+        }
+    }
+}
