@@ -9,15 +9,10 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using VallaTro.Services;
-using VallaTro.Utils;
 using System.Windows.Media;
-using VallaTro.Services.Camera;
 using VallaTro.Services.Auth;
 using VallaTro.Models;
-using VallaTro.Controllers;
-using VallaTro.Services.Storage;
 using VallaTro.Services.Cloud;
-using VallaTro.Services.Printing;
 using static VallaTro.MainWindow;
 
 namespace VallaTro
@@ -454,7 +449,7 @@ catch (Exception ex)
                     string templatesDir = Path.Combine(targetDir, "Templates");
 
                     // Unpack Templates to the structured folder
-                    meta.TemplatePaths = this.WriteTemplatesFromRawJson(jsonString, templatesDir);
+                    meta.TemplatePaths = WriteTemplatesFromRawJson(jsonString, templatesDir);
                     
                     // Persist it cleanly as a properly formatted Event
                     package.Settings = meta;

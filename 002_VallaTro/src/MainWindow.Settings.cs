@@ -9,8 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using VallaTro.Models;
-using VallaTro.Services.Main;
-using VallaTro.Services.Updates;
 using VallaTro.Services.Cloud;
 using VallaTro.Services.Auth;
 

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 
 namespace VallaTro
 {
+    public partial class MainWindow
+    {
     public class PrintTemplate
     {
         public string Name { get; set; } = "New Template";
@@ -18,5 +20,8 @@ namespace VallaTro
         public double Width { get; set; }
         public double Height { get; set; }
         public string ImagePath { get; set; }
+        public double Rotation { get; set; }
+        public string DisplayName { get; set; }
+    }
     }
 }

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using VallaTro.Services.Cloud;
-using VallaTro.Services.Network;
 
 namespace VallaTro;
 

@@ -80,7 +80,7 @@ namespace VallaTro.Services
 
             try
             {
-                var httpRequest = new HttpRequestMessage(HttpMethod.Post, "https://api.snapshare.example/api/dashboard/generate-booth");
+                var httpRequest = new HttpRequestMessage(HttpMethod.Post, Cloud.CloudApiClient.BaseUrl + "/api/dashboard/generate-booth");
                 httpRequest.Content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
                 
                 if (!string.IsNullOrEmpty(FirebaseAuthService.CurrentIdToken))
@@ -136,7 +136,7 @@ namespace VallaTro.Services
         {
             try
             {
-                using var req = new HttpRequestMessage(HttpMethod.Post, "https://api.snapshare.example/api/next-event-id");
+                using var req = new HttpRequestMessage(HttpMethod.Post, Cloud.CloudApiClient.BaseUrl + "/api/next-event-id");
                 if (!string.IsNullOrEmpty(FirebaseAuthService.CurrentIdToken))
                 {
                     req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", FirebaseAuthService.CurrentIdToken);

@@ -179,7 +179,7 @@ namespace VallaTro.Services
         {
             try
             {
-                using var request = new HttpRequestMessage(HttpMethod.Get, "https://api.snapshare.example");
+                using var request = new HttpRequestMessage(HttpMethod.Get, Cloud.CloudApiClient.BaseUrl);
                 using var _ = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
                 return true;
             }
