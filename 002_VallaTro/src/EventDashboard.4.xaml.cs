@@ -188,6 +188,57 @@ namespace VallaTro
                 CurrentEvent.StaticBoothPreviewSeconds = val;
         }
 
+        // Brings this account's events from the cloud hotfolder into the local events folder.
+        private async System.Threading.Tasks.Task SyncCloudEventsAsync(bool showResults)
+        {
+            if (showResults)
+            {
+                ShowStatusBanner();
+                TxtStatus.Text = "Checking the cloud for events...";
+                StatusIcon.Text = "🔄";
+                StatusBanner.Background = new System.Windows.Media.SolidColorBrush(
+                    (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#007ACC"));
+            }
+
+            string color, icon, message;
+            try
+            {
+                var cloudFiles = await CloudApiClient.GetHotfolderFilesAsync();
+                var loadedEvents = new List<string>();
+                bool changed = false;
+                foreach (var group in BuildHotfolderEventGroups(cloudFiles))
+                    changed |= ApplyCloudEventGroupUpdate(group.Key, group.Value, loadedEvents);
+
+                string? selected = GetSelectedEventName();
+                LoadEventList();
+                if (!string.IsNullOrEmpty(selected)) SelectEventListItem(selected);
+
+                color = "#0F9D58";
+                icon = "✅";
+                message = loadedEvents.Count > 0 ? $"{loadedEvents.Count} event(s) added from the cloud: {string.Join(", ", loadedEvents)}"
+                        : changed ? "Cloud events updated."
+                        : "All events are up to date.";
+            }
+            catch (Exception ex)
+            {
+                color = "#D32F2F";
+                icon = "⚠\uFE0F";
+                message = "Cloud sync failed: " + ex.Message;
+            }
+
+            if (!showResults) return;
+            StatusBanner.Background = new System.Windows.Media.SolidColorBrush(
+                (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(color));
+            TxtStatus.Text = message;
+            StatusIcon.Text = icon;
+            _statusHideCts?.Cancel();
+            _statusHideCts = new System.Threading.CancellationTokenSource();
+            var token = _statusHideCts.Token;
+            _ = System.Threading.Tasks.Task.Delay(5000, token).ContinueWith(t => {
+                if (!t.IsCanceled) Dispatcher.Invoke(() => HideStatusBanner());
+            }, System.Threading.Tasks.TaskScheduler.Default);
+        }
+
         private System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<CloudHotfolderPackage>> BuildHotfolderEventGroups(
             System.Collections.Generic.IEnumerable<CloudApiClient.HotfolderItem> cloudFiles)
         {

@@ -366,6 +366,83 @@ namespace VallaTro
             });
         }
 
+        private void CameraManager_OnConnectionChanged(bool connected)
+        {
+            Dispatcher.Invoke(() =>
+            {
+                if (FirebaseAuthService.IsOfflineMode) return; // keeps "Offline Mode"
+
+                TxtDashboardCameraStatus.Text = connected ? "Camera Connected" : "No Camera";
+                TxtDashboardCameraStatus.Foreground = new SolidColorBrush(connected
+                    ? (Color)ColorConverter.ConvertFromString("#0F9D58")
+                    : Colors.Gray);
+            });
+        }
+
+        // Online: the QR of the event's gallery link. Offline: the Wi-Fi to join and the local gallery's address.
+        private void BtnViewEventQr_Click(object sender, RoutedEventArgs e)
+        {
+            var codes = new List<(string title, string payload, string fileName)>();
+            if (!FirebaseAuthService.IsOfflineMode)
+            {
+                string? link = !string.IsNullOrWhiteSpace(CurrentEvent?.CloudLink) ? CurrentEvent.CloudLink : CurrentEvent?.MainGalleryLink;
+                if (string.IsNullOrWhiteSpace(link))
+                {
+                    MessageBox.Show(this, "This event has no gallery link yet. Save it while online to publish it.", "Event QR", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+                codes.Add(("Scan to see the photos", link, "EventQR.png"));
+            }
+            else
+            {
+                if (!string.IsNullOrWhiteSpace(_localGallerySettings.SSID))
+                {
+                    var auth = Enum.TryParse(_localGallerySettings.Encryption, out PayloadGenerator.WiFi.Authentication a) ? a : PayloadGenerator.WiFi.Authentication.WPA;
+                    codes.Add(($"1. Join the Wi-Fi \"{_localGallerySettings.SSID}\"",
+                        new PayloadGenerator.WiFi(_localGallerySettings.SSID, _localGallerySettings.Password ?? "", auth).ToString(), "WiFiQR.png"));
+                }
+                int port = _localGallerySettings.Port > 0 ? _localGallerySettings.Port : 8080;
+                codes.Add(("Open the local gallery", $"http://{LocalGalleryServer.GetLocalIPAddress()}:{port}/", "LocalGalleryQR.png"));
+            }
+
+            string? eventName = GetSelectedEventName();
+            string? qrDir = string.IsNullOrEmpty(eventName) ? null : Path.Combine(_eventsDir, eventName, "QRCodes");
+            var panel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(20) };
+            foreach (var (title, payload, fileName) in codes)
+            {
+                using var generator = new QRCodeGenerator();
+                using var data = generator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.Q);
+                byte[] png = new PngByteQRCode(data).GetGraphic(10);
+                if (qrDir != null && Directory.Exists(Path.GetDirectoryName(qrDir)))
+                {
+                    Directory.CreateDirectory(qrDir);
+                    File.WriteAllBytes(Path.Combine(qrDir, fileName), png);
+                }
+
+                var image = new BitmapImage();
+                image.BeginInit();
+                image.CacheOption = BitmapCacheOption.OnLoad;
+                image.StreamSource = new MemoryStream(png);
+                image.EndInit();
+
+                var item = new StackPanel { Margin = new Thickness(10) };
+                item.Children.Add(new TextBlock { Text = title, FontSize = 16, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 8) });
+                item.Children.Add(new Image { Source = image, Width = 300, Height = 300 });
+                item.Children.Add(new TextBlock { Text = payload.StartsWith("WIFI:") ? "" : payload, TextWrapping = TextWrapping.Wrap, MaxWidth = 300, Margin = new Thickness(0, 8, 0, 0) });
+                panel.Children.Add(item);
+            }
+
+            new Window
+            {
+                Title = FirebaseAuthService.IsOfflineMode ? "Local Event QR" : "Event QR",
+                Owner = this,
+                SizeToContent = SizeToContent.WidthAndHeight,
+                ResizeMode = ResizeMode.NoResize,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Content = panel
+            }.ShowDialog();
+        }
+
         private void LoadEventList()
         {
             EventListBox.Items.Clear();

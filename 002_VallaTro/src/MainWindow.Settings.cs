@@ -168,6 +168,48 @@ namespace VallaTro
                 "Success", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
+        // Serves the selected event's prints on this machine's Wi-Fi; an unsaved event has no folder to serve.
+        private void StartLocalGalleryServer()
+        {
+            string? eventName = GetSelectedEventName();
+            if (string.IsNullOrEmpty(eventName) || !Directory.Exists(Path.Combine(_eventsDir, eventName))) return;
+
+            string printsDir = Path.Combine(_eventsDir, eventName, "Prints");
+            string galleryName = CurrentEvent?.EventName ?? eventName;
+            int port = _localGallerySettings.Port > 0 ? _localGallerySettings.Port : 8080;
+
+            if (_localGalleryServer != null && _localGalleryServer.IsRunning && new Uri(_localGalleryServer.LocalUrl).Port == port)
+            {
+                _localGalleryServer.UpdateGalleryPath(printsDir, galleryName);
+                return;
+            }
+
+            _localGalleryServer?.Stop();
+            _localGalleryServer = new Services.LocalGalleryServer(port);
+            _localGalleryServer.Start(printsDir, galleryName);
+        }
+
+        private static bool _hasPromptedLocalGallerySetup;
+
+        // Offers once to add the URL reservation and firewall rule that phones need to reach the local gallery.
+        private void CheckAndPromptLocalGallerySetup()
+        {
+            if (_hasPromptedLocalGallerySetup) return;
+            _hasPromptedLocalGallerySetup = true;
+
+            int port = _localGallerySettings.Port > 0 ? _localGallerySettings.Port : 8080;
+            if (VallaTro.Services.LocalGallerySetup.IsConfigured(port)) return;
+
+            if (MessageBox.Show($"Guests' phones can reach the local Wi-Fi gallery only after a one-time Windows setup for port {port} (a URL reservation and a firewall rule).\n\nSet it up now? This needs administrator rights.",
+                    "Local Gallery Setup", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+
+            bool configured = VallaTro.Services.LocalGallerySetup.Configure(port);
+            MessageBox.Show(configured
+                    ? "The local gallery is set up."
+                    : "The local gallery could not be set up. Settings › Diagnostics shows what is missing.",
+                "Local Gallery Setup", MessageBoxButton.OK, configured ? MessageBoxImage.Information : MessageBoxImage.Warning);
+        }
+
         private void BtnDiagnostics_Click(object sender, RoutedEventArgs e)
         {
             int port = _localGallerySettings?.Port > 0 ? _localGallerySettings.Port : 8080;
@@ -340,7 +382,7 @@ namespace VallaTro
         // Reverses CaptureDevMode: allocates a fresh HGLOBAL, copies the bytes,
         // and applies it to the PrintDocument via SetHdevmode. Returns false if
         // anything fails.
-        private static bool RestoreDevMode(System.Drawing.Printing.PrintDocument pd, string? devModeBase64)
+        internal static bool RestoreDevMode(System.Drawing.Printing.PrintDocument pd, string? devModeBase64)
         {
             if (pd == null || string.IsNullOrEmpty(devModeBase64)) return false;
             try
@@ -382,7 +424,7 @@ namespace VallaTro
         // the printer's catalog (case-insensitive) — silently no-ops if the
         // printer doesn't have a size with that name (printer was unplugged or
         // a different model is selected).
-        private static void ApplySavedPaperSettings(System.Drawing.Printing.PrintDocument pd, EventSettings settings)
+        internal static void ApplySavedPaperSettings(System.Drawing.Printing.PrintDocument pd, EventSettings settings)
         {
             if (pd == null || settings == null) return;
 

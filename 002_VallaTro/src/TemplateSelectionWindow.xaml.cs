@@ -63,9 +63,18 @@ namespace VallaTro
             double targetH = targetW * (template.CanvasHeight / template.CanvasWidth);
             if (targetH > 390) { targetH = 390; targetW = targetH * (template.CanvasWidth / template.CanvasHeight); }
 
+            Viewbox viewbox = new Viewbox { Width = targetW, Height = targetH, Child = CreatePreviewCanvas(template) };
+
+            sp.Children.Add(viewbox);
+            btn.Content = sp;
+            return btn;
+        }
+
+        // The template drawn at its canvas size: image layers and photo-slot placeholders, each turned by its rotation.
+        internal static Canvas CreatePreviewCanvas(MainWindow.PrintTemplate template)
+        {
             Canvas previewCanvas = new Canvas { Width = template.CanvasWidth, Height = template.CanvasHeight, Background = Brushes.White };
             previewCanvas.ClipToBounds = true;
-            Viewbox viewbox = new Viewbox { Width = targetW, Height = targetH, Child = previewCanvas };
 
 
 
@@ -112,9 +121,7 @@ namespace VallaTro
                 }
             }
 
-            sp.Children.Add(viewbox);
-            btn.Content = sp;
-            return btn;
+            return previewCanvas;
         }
 
         private Button CreateNoFrameButton()

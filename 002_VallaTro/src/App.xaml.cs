@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace VallaTro;
+
+public partial class App : Application
+{
+}
