@@ -30,7 +30,8 @@ namespace VallaTro.Services
             {
                 while (true)
                 {
-                    try { await UploadPendingAsync(); } catch (IOException) { } catch (JsonException) { }
+                    try { await UploadPendingAsync(); }
+                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { } // tried again next round
                     await Task.Delay(Interval);
                 }
             });
@@ -49,7 +50,9 @@ namespace VallaTro.Services
                 string printsDir = Path.Combine(eventDir, "Prints");
                 if (!File.Exists(jsonPath) || !Directory.Exists(printsDir)) continue;
 
-                string? prefix = JsonSerializer.Deserialize<EventExportPackage>(File.ReadAllText(jsonPath))?.Settings?.R2KeyPrefix;
+                string? prefix;
+                try { prefix = JsonSerializer.Deserialize<EventExportPackage>(File.ReadAllText(jsonPath))?.Settings?.R2KeyPrefix; }
+                catch (JsonException) { continue; } // an unreadable event file holds up no other event
                 if (string.IsNullOrWhiteSpace(prefix)) continue;
 
                 string sentList = Path.Combine(printsDir, SentListName);
