@@ -68,26 +68,36 @@ namespace VallaTro
                 return;
             }
 
+            bool wasConnected;
             lock (_lock)
             {
                 if (brand == _connectedBrand) return;
-                if (_connectedBrand != null) Disconnect();
-                if (brand == null) return;
-
-                _connectedBrand = brand;
-                SonyCliBridge.UseCanonBridge = brand == "Canon";
-                SonyCliBridge.StartBridge();
+                wasConnected = _connectedBrand != null;
+                if (wasConnected) StopBridge();
+                if (brand != null)
+                {
+                    _connectedBrand = brand;
+                    SonyCliBridge.UseCanonBridge = brand == "Canon";
+                    SonyCliBridge.StartBridge();
+                }
             }
-            OnStatusUpdate?.Invoke($"{brand} camera connecting...");
+
+            // Raised outside the lock: the dashboard's handlers wait on the UI thread.
+            if (wasConnected) ReportDisconnected();
+            if (brand != null) OnStatusUpdate?.Invoke($"{brand} camera connecting...");
         }
 
-        private static void Disconnect()
+        private static void StopBridge()
         {
             lock (_lock)
             {
                 _connectedBrand = null;
                 SonyCliBridge.StopBridge();
             }
+        }
+
+        private static void ReportDisconnected()
+        {
             OnConnectionChanged?.Invoke(false);
             OnStatusUpdate?.Invoke("Camera Disconnected");
         }
@@ -102,7 +112,11 @@ namespace VallaTro
             }
             else if (text.Contains("Camera disconnected", StringComparison.OrdinalIgnoreCase))
             {
-                Task.Run(Disconnect); // off the bridge's output thread, which StopBridge waits on
+                Task.Run(() =>
+                {
+                    StopBridge(); // off the bridge's output thread, which StopBridge waits on
+                    ReportDisconnected();
+                });
             }
             else if (text.Contains("ERROR"))
             {

@@ -398,7 +398,7 @@ namespace VallaTro
                 if (!string.IsNullOrWhiteSpace(_localGallerySettings.SSID))
                 {
                     var auth = Enum.TryParse(_localGallerySettings.Encryption, out PayloadGenerator.WiFi.Authentication a) ? a : PayloadGenerator.WiFi.Authentication.WPA;
-                    codes.Add(($"1. Join the Wi-Fi \"{_localGallerySettings.SSID}\"",
+                    codes.Add(($"Join the Wi-Fi \"{_localGallerySettings.SSID}\"",
                         new PayloadGenerator.WiFi(_localGallerySettings.SSID, _localGallerySettings.Password ?? "", auth).ToString(), "WiFiQR.png"));
                 }
                 int port = _localGallerySettings.Port > 0 ? _localGallerySettings.Port : 8080;
