@@ -19,10 +19,12 @@ namespace VallaTro
         private static readonly object _lock = new object();
         private static ManagementEventWatcher? _watcher;
         private static string? _connectedBrand; // "Canon" or "Sony" while its bridge runs
+        private static bool _cameraConnected; // from the bridge's "Connected" line until the bridge is stopped
 
         /// <summary>Idempotent: checks the bus now and again on each device arrival or removal.</summary>
         public static void StartUSBWatcher()
         {
+            if (_watcher != null) { OnConnectionChanged?.Invoke(_cameraConnected); return; } // a dashboard opened later
             lock (_lock)
             {
                 if (_watcher != null) return;
@@ -92,7 +94,9 @@ namespace VallaTro
             lock (_lock)
             {
                 _connectedBrand = null;
+                _cameraConnected = false;
                 SonyCliBridge.StopBridge();
+                LiveViewStreamer.StopStreaming(); // releases Local\VallaTro_LiveView for the next bridge
             }
         }
 
@@ -107,6 +111,7 @@ namespace VallaTro
             string text = line.Trim();
             if (text.Equals("Connected", StringComparison.OrdinalIgnoreCase))
             {
+                _cameraConnected = true;
                 OnConnectionChanged?.Invoke(true);
                 OnStatusUpdate?.Invoke($"🟢 {_connectedBrand ?? "Camera"} camera connected.");
             }

@@ -42,6 +42,7 @@ namespace VallaTro
             _eventDir = Path.Combine(@"C:\Photobooth\Events", string.Join("_", (settings.EventName ?? "").Split(Path.GetInvalidFileNameChars())));
 
             LiveViewStreamer.OnFrameReceived += LiveViewStreamer_OnFrameReceived;
+            CameraManager.OnConnectionChanged += CameraManager_OnConnectionChanged;
             _countdownTimer.Tick += CountdownTimer_Tick;
 
             Directory.CreateDirectory(CameraDropDir);
@@ -56,6 +57,7 @@ namespace VallaTro
         {
             SonyCliBridge.StopLiveView();
             LiveViewStreamer.OnFrameReceived -= LiveViewStreamer_OnFrameReceived;
+            CameraManager.OnConnectionChanged -= CameraManager_OnConnectionChanged;
             _dropWatcher.EnableRaisingEvents = false;
             _dropWatcher.Created -= DropWatcher_Created;
             _dropWatcher.Dispose();
@@ -67,6 +69,12 @@ namespace VallaTro
         private void LiveViewStreamer_OnFrameReceived(BitmapImage frame)
         {
             Dispatcher.BeginInvoke(() => ImgLiveView.Source = frame);
+        }
+
+        // A camera that connects while the window is open (a reconnect) is asked for live view again.
+        private void CameraManager_OnConnectionChanged(bool connected)
+        {
+            if (connected) Dispatcher.BeginInvoke(() => SonyCliBridge.StartLiveView());
         }
 
         public void ApplyOrientationLayout(string orientation)
@@ -302,8 +310,9 @@ namespace VallaTro
                     BitmapSource? image = null;
                     if (layer.LayerType == "PhotoSlot" && nextPhoto < photos.Count)
                     {
-                        var photo = EventDashboard.LoadSmartImage(photos[nextPhoto++]);
-                        if (photo != null) image = CropToFill(photo, layer.Width, layer.Height);
+                        string photoPath = photos[nextPhoto++];
+                        var photo = EventDashboard.LoadSmartImage(photoPath);
+                        if (photo != null) image = CropToFill(TurnByExifOrientation(photo, photoPath), layer.Width, layer.Height);
                     }
                     else if (layer.LayerType == "ImageLayer")
                     {
@@ -321,6 +330,15 @@ namespace VallaTro
             var bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
             bitmap.Render(visual);
             return bitmap;
+        }
+
+        // WPF draws the stored pixels; the photo is turned upright as its EXIF orientation says (3, 6, 8).
+        private static BitmapSource TurnByExifOrientation(BitmapSource photo, string photoPath)
+        {
+            using var stream = new FileStream(photoPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            var metadata = BitmapFrame.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None).Metadata as BitmapMetadata;
+            int angle = metadata?.GetQuery("System.Photo.Orientation") switch { (ushort)3 => 180, (ushort)6 => 90, (ushort)8 => 270, _ => 0 };
+            return angle == 0 ? photo : new TransformedBitmap(photo, new RotateTransform(angle));
         }
 
         // The centre of the photo with the slot's aspect ratio, so that it fills the slot.
