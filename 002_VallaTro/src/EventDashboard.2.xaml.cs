@@ -361,6 +361,7 @@ namespace VallaTro
                 if (sender is Button btn) btn.IsEnabled = false;
                 try { await PublishEventAsync(); }
                 finally { if (sender is Button btn2) btn2.IsEnabled = true; }
+                safeEventName = string.Join("_", (CurrentEvent.EventName ?? TxtEventName.Text.Trim()).Split(Path.GetInvalidFileNameChars())); // a first publish adds -BoothN
 
                 LoadEventList();
                 SelectEventListItem(safeEventName);

@@ -73,6 +73,7 @@ namespace VallaTro
 
             // Re-enable the launch button whenever this window is activated
             this.Activated += (s, e) => { BtnLaunch.IsEnabled = true; };
+            this.Closed += (s, e) => _localGalleryServer?.Stop(); // the next dashboard serves on the same port
 
             CameraManager.OnConnectionChanged += CameraManager_OnConnectionChanged;
             CameraManager.OnStatusUpdate += CameraManager_OnStatusUpdate;
