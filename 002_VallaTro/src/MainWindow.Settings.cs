@@ -204,7 +204,7 @@ namespace VallaTro
                     "Local Gallery Setup", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
 
             bool configured = VallaTro.Services.LocalGallerySetup.Configure(port);
-            if (configured) { _localGalleryServer?.Stop(); _localGalleryServer = null; } // bound again on all addresses by the next start
+            if (configured) _localGalleryServer?.Stop(); // not running: the next StartLocalGalleryServer binds anew on all addresses
             MessageBox.Show(configured
                     ? "The local gallery is set up."
                     : "The local gallery could not be set up. Settings › Diagnostics shows what is missing.",
