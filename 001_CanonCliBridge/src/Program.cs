@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Runtime.InteropServices;
@@ -37,7 +38,7 @@ namespace CanonCliBridge
         private static EDSDKLib.EDSDK.EdsStateEventHandler _stateHandler;
         private static EDSDKLib.EDSDK.EdsPropertyEventHandler _propertyHandler;
 
-        private static IntPtr _pendingDownloadItem = IntPtr.Zero;
+        private static readonly Queue<IntPtr> _pendingDownloadItems = new Queue<IntPtr>();
         private static readonly object _downloadLock = new object();
         private static bool _evfRunning = false;
         private static bool _firstFrameLogged = false;
@@ -138,10 +139,11 @@ namespace CanonCliBridge
 
                 // Budget/rebel bodies use EdsSendCommand(TakePicture) for shutter control.
                 // Other bodies use PressShutterButton.
-                _useTakePictureCommand = desc.Contains("4000D") || desc.Contains("3000D") ||
-                                         desc.Contains("2000D") || desc.Contains("1500D") ||
-                                         desc.Contains("T100")  || desc.Contains("T7")    ||
-                                         desc.Contains("T6");
+                string words = " " + desc + " "; // whole model names: a T7 is budget, a T7i is not
+                _useTakePictureCommand = words.Contains(" 4000D ") || words.Contains(" 3000D ") ||
+                                         words.Contains(" 2000D ") || words.Contains(" 1500D ") ||
+                                         words.Contains(" T100 ")  || words.Contains(" T7 ")    ||
+                                         words.Contains(" T6 ");
                 Console.WriteLine(_useTakePictureCommand
                     ? $"[VallaTro] Shutter mode: TakePicture (budget body — {desc})"
                     : $"[VallaTro] Shutter mode: PressShutterButton (capable body — {desc})");
@@ -173,9 +175,7 @@ namespace CanonCliBridge
             {
                 lock (_downloadLock)
                 {
-                    if (_pendingDownloadItem != IntPtr.Zero)
-                        EDSDK.EdsRelease(_pendingDownloadItem);
-                    _pendingDownloadItem = inRef;
+                    _pendingDownloadItems.Enqueue(inRef);
                 }
             }
             else
@@ -238,15 +238,12 @@ namespace CanonCliBridge
                 // Pump EDSDK events on this thread only
                 EdsSupplement.EdsGetEvent();
 
-                // Drain pending download item
+                // Drain pending download items, one per pass
                 IntPtr downloadItem = IntPtr.Zero;
                 lock (_downloadLock)
                 {
-                    if (_pendingDownloadItem != IntPtr.Zero)
-                    {
-                        downloadItem = _pendingDownloadItem;
-                        _pendingDownloadItem = IntPtr.Zero;
-                    }
+                    if (_pendingDownloadItems.Count > 0)
+                        downloadItem = _pendingDownloadItems.Dequeue();
                 }
                 if (downloadItem != IntPtr.Zero)
                     DownloadImage(downloadItem);
@@ -423,10 +420,11 @@ namespace CanonCliBridge
                     return;
 
                 int len = (int)frameSize;
-                _mmva.Write(0, len);
+                _mmva.Write(0, 0); // no frame while the bytes change; the length is published last
                 byte[] buffer = new byte[len];
                 Marshal.Copy(pData, buffer, 0, len);
                 _mmva.WriteArray(4, buffer, 0, len);
+                _mmva.Write(0, len);
 
                 if (!_firstFrameLogged)
                 {

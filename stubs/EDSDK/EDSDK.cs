@@ -4,6 +4,7 @@
 //   EDSDK_CAMERA  the body's description (e.g. "Canon EOS 4000D"); unset or empty: no camera.
 //   EDSDK_IMAGES  a folder of JPEG files the "sensor" delivers in name order, round and round,
 //                 both as captured photos and as live-view frames.
+//   EDSDK_RAW_JPEG  "1": the body shoots RAW+JPEG, so each shot asks for two transfers, IMG_n.CR2 then IMG_n.JPG.
 // On Windows, Canon's own EDSDK.cs and EDSDK.dll take its place (see README.md).
 using System;
 using System.Collections.Generic;
@@ -278,6 +279,8 @@ namespace EDSDKLib
 
             int shot;
             lock (_lock) shot = ++camera.ShotCount;
+            if (Environment.GetEnvironmentVariable("EDSDK_RAW_JPEG") == "1")
+                camera.ObjectHandler?.Invoke(ObjectEvent_DirItemRequestTransfer, NewHandle(new DirectoryItem { FileName = $"IMG_{shot:D4}.CR2", Bytes = image }), camera.ObjectContext);
             var item = new DirectoryItem { FileName = $"IMG_{shot:D4}.JPG", Bytes = image };
             camera.ObjectHandler?.Invoke(ObjectEvent_DirItemRequestTransfer, NewHandle(item), camera.ObjectContext);
             return EDS_ERR_OK;

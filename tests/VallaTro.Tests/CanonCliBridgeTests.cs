@@ -8,6 +8,7 @@ public class CanonCliBridgeTests : IDisposable
 {
     private readonly string _work = Directory.CreateTempSubdirectory("bridge").FullName;
     private readonly string _images;
+    private bool _rawJpeg;
 
     public CanonCliBridgeTests()
     {
@@ -40,6 +41,7 @@ public class CanonCliBridgeTests : IDisposable
         };
         info.Environment["EDSDK_CAMERA"] = camera ?? "";
         info.Environment["EDSDK_IMAGES"] = _images;
+        info.Environment["EDSDK_RAW_JPEG"] = _rawJpeg ? "1" : "";
 
         using var process = Process.Start(info)!;
         var lines = new List<string>();
@@ -97,5 +99,16 @@ public class CanonCliBridgeTests : IDisposable
         Assert.Equal(0, exitCode);
         Assert.Contains(lines, l => l.Contains(mode));
         Assert.Contains(lines, l => l.Contains("IMAGE DOWNLOADED:"));
+    }
+
+    [Fact]
+    public void RawPlusJpeg_BothTransfersOfAShotAreDownloaded()
+    {
+        AddImage("IMG_A.jpg", 100);
+        _rawJpeg = true;
+        var (exitCode, lines) = Run("Canon EOS 90D", ("shoot", "Connected"), ("quit", "IMG_0001.JPG"));
+        Assert.Equal(0, exitCode);
+        Assert.Contains(lines, l => l.Contains("IMAGE DOWNLOADED:") && l.EndsWith("IMG_0001.CR2"));
+        Assert.Contains(lines, l => l.Contains("IMAGE DOWNLOADED:") && l.EndsWith("IMG_0001.JPG"));
     }
 }
