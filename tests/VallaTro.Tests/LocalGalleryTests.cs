@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Net;
+using System.Reflection;
 using System.Text.Json;
 using VallaTro.Services;
 
@@ -52,6 +54,21 @@ public class LocalGalleryTests : IDisposable
         Assert.Equal(HttpStatusCode.BadRequest, (await _http.GetAsync(Url("photos/..%2Fsecret.jpg"))).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await _http.GetAsync(Url("photos/missing.jpg"))).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await _http.GetAsync(Url("elsewhere"))).StatusCode);
+    }
+
+    [Fact]
+    public void GalleryPage_CardOfAnOlderPrint_OpensThatPrint_AfterANewOneArrives()
+    {
+        string script = typeof(LocalGalleryTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "GalleryPageScript").Value!;
+        var info = new ProcessStartInfo("node") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (string arg in new[] { script, $"http://127.0.0.1:{_port}/", _gallery, "print 3.jpg", "print 1.jpg" }) info.ArgumentList.Add(arg);
+
+        using var node = Process.Start(info)!;
+        var error = node.StandardError.ReadToEndAsync();
+        string opened = node.StandardOutput.ReadToEnd().Trim();
+        Assert.True(node.WaitForExit(20000), "node did not exit");
+        Assert.True(node.ExitCode == 0, error.Result);
+        Assert.StartsWith("/photos/print%201.jpg?", opened);
     }
 
     [Fact]

@@ -105,6 +105,9 @@ namespace VallaTro.Services
                 }
                 catch (Exception)
                 {
+                    // Not bound anywhere: IsRunning stays false
+                    _listener?.Close();
+                    _listener = null;
                 }
             }
 
@@ -766,24 +769,24 @@ namespace VallaTro.Services
                 // Check if we have new photos
                 const existingPhotoNames = new Set(allPhotos.map(p => p.name));
                 const newPhotos = photos.filter(p => !existingPhotoNames.has(p.name));
+                const photosRemoved = allPhotos.length + newPhotos.length !== photos.length;
 
-                if (newPhotos.length > 0 || isInitialLoad || galleryChanged) {{
+                if (newPhotos.length > 0 || isInitialLoad || galleryChanged || photosRemoved) {{
                     // Update allPhotos array
                     allPhotos = photos;
 
-                    if (isInitialLoad || galleryChanged) {{
-                        // Initial load: render all photos
+                    if (isInitialLoad || galleryChanged || photosRemoved) {{
+                        // Initial load or removed photos: render all photos
                         gallery.innerHTML = photos.map((photo, index) => `
-                            <div class=""photo-card"" onclick=""openViewer(${{index}})"">
+                            <div class=""photo-card"" onclick=""openPhoto('${{photo.url}}')"">
                                 <img src=""${{photo.url}}"" alt=""${{photo.name}}"" loading=""lazy"">
                             </div>
                         `).join('');
                     }} else {{
                         // Incremental update: only add new photos at the beginning
                         const newPhotoCards = newPhotos.reverse().map((photo) => {{
-                            const index = photos.findIndex(p => p.name === photo.name);
                             return `
-                                <div class=""photo-card new-photo"" onclick=""openViewer(${{index}})"">
+                                <div class=""photo-card new-photo"" onclick=""openPhoto('${{photo.url}}')"">
                                     <img src=""${{photo.url}}"" alt=""${{photo.name}}"" loading=""lazy"">
                                 </div>
                             `;
@@ -805,6 +808,11 @@ namespace VallaTro.Services
                     document.getElementById('gallery').innerHTML = '<div class=""loading"">Error loading photos</div>';
                 }}
             }}
+        }}
+
+        // A card opens its photo by URL: the list's indices shift as new photos arrive.
+        function openPhoto(url) {{
+            openViewer(allPhotos.findIndex(p => p.url === url));
         }}
 
         function openViewer(index) {{
