@@ -87,6 +87,8 @@ namespace VallaTro
                     StaticBoothCountdownSeconds = int.TryParse(TxtCountdown.Text, out int countdown) ? countdown : 5, StaticBoothPreviewSeconds = int.TryParse(TxtPreviewTimeout.Text, out int preview) ? preview : 5
                 }
             };
+            if (string.IsNullOrEmpty(package.Settings.Source)) package.Settings.Source = "vallatro";
+            package.Settings.EventId = ExtractEventIdFromPrefix(CurrentEvent?.R2KeyPrefix, package.Settings.EventId);
 
             List<string> templateContents = new List<string>();
             List<string> templateSources = new List<string>();
@@ -133,7 +135,7 @@ namespace VallaTro
                         }
                         templateContents.Add(Encoding.UTF8.GetString(stream.ToArray()));
                         templateSources.Add(srcPath);
-                    } catch { }
+                    } catch (Exception ex) { MessageBox.Show($"The template '{Path.GetFileNameWithoutExtension(srcPath)}' could not be read and is left out of the saved event.\n\n{ex.Message}", "Template Skipped", MessageBoxButton.OK, MessageBoxImage.Warning); }
                 }
             }
 
@@ -184,9 +186,6 @@ namespace VallaTro
             {
                 try { File.WriteAllText(templateSources[i], templateContents[i]); } catch { }
             }
-
-            if (string.IsNullOrEmpty(package.Settings.Source)) package.Settings.Source = "vallatro";
-            package.Settings.EventId = ExtractEventIdFromPrefix(CurrentEvent?.R2KeyPrefix, package.Settings.EventId);
 
             CurrentEvent = package.Settings;
             PrintSettingsStore.Load(CurrentEvent);
@@ -486,6 +485,8 @@ namespace VallaTro
             catch (Exception ex)
             {
                 MessageBox.Show(this, "Error launching event:\n\n" + ex.Message, "Launch Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                CameraManager.OnStatusUpdate -= CameraManager_OnStatusUpdate; // subscribed once again: the capture window did not open
+                CameraManager.OnStatusUpdate += CameraManager_OnStatusUpdate;
                 if (sender is Button btn2) btn2.IsEnabled = true;
                 if (BtnLaunch != null) BtnLaunch.IsEnabled = true;
             }

@@ -367,7 +367,8 @@ catch (Exception ex)
             {
                 string pathToRemove = selectedItem.Tag.ToString();
                 CurrentEvent.TemplatePaths.Remove(pathToRemove);
-                try { if (File.Exists(pathToRemove)) File.Delete(pathToRemove); } catch (Exception) { }
+                // Only the event's own copies are deleted; a file chosen with Load Template stays where it is.
+                try { if (pathToRemove.StartsWith(_eventsDir + "\\", StringComparison.OrdinalIgnoreCase) && File.Exists(pathToRemove)) File.Delete(pathToRemove); } catch (Exception) { }
                 UpdateUIFromModel();
                 PerformSilentSave(); 
             }

@@ -71,7 +71,7 @@ namespace VallaTro
                             request.Templates.Add(tpl);
                         }
                     }
-                    catch { }
+                    catch (Exception ex) { System.Windows.MessageBox.Show($"The template '{Path.GetFileNameWithoutExtension(tplPath)}' could not be read and is not published.\n\n{ex.Message}", "Template Skipped", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning); }
                 }
             }
 
@@ -304,6 +304,8 @@ namespace VallaTro
 
                 var eventFolder = EnsureEventFolderName(targetFolder, targetEventName);
                 if (string.IsNullOrWhiteSpace(eventFolder)) continue;
+                if (!string.Equals(Path.GetFileName(eventFolder), targetEventName, StringComparison.OrdinalIgnoreCase))
+                    targetEventName = Path.GetFileName(eventFolder); // the target name is another folder's: this event keeps its own
 
                 var existingPackage = ReadEventPackageFromFolder(eventFolder) ?? new EventExportPackage { Settings = new VallaTro.Models.EventSettings() };
                 MergeCloudPackageIntoExisting(
@@ -352,8 +354,7 @@ namespace VallaTro
                         RenameEventJson(targetFolder, existingName, targetEventName);
                         return targetFolder;
                     }
-                    RenameEventJson(targetFolder, Path.GetFileName(targetFolder), targetEventName);
-                    return targetFolder;
+                    return existingFolder; // the target name is taken by another folder, whose data stays its own
                 }
                 RenameEventJson(existingFolder, existingName, targetEventName);
                 return existingFolder;

@@ -74,6 +74,7 @@ namespace VallaTro
             // Re-enable the launch button whenever this window is activated
             this.Activated += (s, e) => { BtnLaunch.IsEnabled = true; };
             this.Closed += (s, e) => _localGalleryServer?.Stop(); // the next dashboard serves on the same port
+            this.Closed += (s, e) => { CameraManager.OnConnectionChanged -= CameraManager_OnConnectionChanged; CameraManager.OnStatusUpdate -= CameraManager_OnStatusUpdate; };
 
             CameraManager.OnConnectionChanged += CameraManager_OnConnectionChanged;
             CameraManager.OnStatusUpdate += CameraManager_OnStatusUpdate;

@@ -25,6 +25,7 @@ public static class LiveViewStreamer
     private static MemoryMappedViewAccessor? _accessor;
     private static CancellationTokenSource? _cancellationTokenSource;
     private static bool _isRunning = false;
+    private static readonly object _openLock = new object(); // a loop opens the file only while its token is live
 
     /// <summary>Idempotent — safe to call on every live-view request.</summary>
     public static void StartStreaming()
@@ -46,6 +47,7 @@ public static class LiveViewStreamer
         _cancellationTokenSource?.Cancel();
 
         // Dispose the MMF handle eagerly so a future Start opens cleanly. This only releases ours.
+        lock (_openLock)
         try
         {
             _accessor?.Dispose();
@@ -64,10 +66,10 @@ public static class LiveViewStreamer
     /// </summary>
     public static void PushNikonFrame(byte[] jpeg, int len)
     {
+        var bmp = new BitmapImage();
         try
         {
             using var ms = new MemoryStream(jpeg, 0, len);
-            var bmp = new BitmapImage();
             bmp.BeginInit();
             // OnLoad: decode right away so the stream can be disposed. We Freeze() below so the
             // decoded frames are safe to share across threads.
@@ -75,19 +77,20 @@ public static class LiveViewStreamer
             bmp.StreamSource = ms;
             bmp.EndInit();
             bmp.Freeze();
-
-            OnFrameReceived?.Invoke(bmp);
         }
         catch
         {
             // Drop the frame — JPEG decode of a partial buffer throws, and the next frame follows shortly.
+            return;
         }
+
+        OnFrameReceived?.Invoke(bmp); // a subscriber's own exception reaches the caller
     }
 
     private static void StreamLoop(CancellationToken token)
     {
         // Frame change detection — we'd rather not pay a BitmapImage allocation per loop tick.
-        // Compare the length and the first 8 bytes of the frame to detect new frames.
+        // Compare the length and a hash of the frame's bytes to detect new frames.
         int lastSize = 0;
         long lastHeaderKey = 0;
 
@@ -99,7 +102,8 @@ public static class LiveViewStreamer
             try
             {
                 // Open lazily; retried on every tick until the file exists.
-                if (_sharedMemory is null)
+                lock (_openLock)
+                if (_sharedMemory is null && !token.IsCancellationRequested)
                 {
                     _sharedMemory = MemoryMappedFile.OpenExisting("Local\\VallaTro_LiveView");
                     _accessor = _sharedMemory.CreateViewAccessor();
@@ -111,9 +115,9 @@ public static class LiveViewStreamer
                 {
                     _accessor.ReadArray<byte>(4, buffer, 0, frameSize);
 
-                    long headerKey = 0; // cheap frame-change detector
-                    for (int i = 0; i < Math.Min(frameSize, 8); i++)
-                        headerKey = (headerKey << 8) | buffer[i];
+                    long headerKey = 17; // cheap frame-change detector: JPEG headers are alike, so every byte counts
+                    for (int i = 0; i < frameSize; i++)
+                        headerKey = headerKey * 31 + buffer[i];
 
                     if (frameSize != lastSize || headerKey != lastHeaderKey)
                     {

@@ -67,11 +67,13 @@ namespace VallaTro
                 var photoSlot = template.Layers.FirstOrDefault(l => l.LayerType == "PhotoSlot");
                 if (photoSlot != null)
                 {
-                    templateOrientation = photoSlot.Width > photoSlot.Height ? ImageOrientation.Landscape : ImageOrientation.Portrait;
+                    templateOrientation = photoSlot.Width > photoSlot.Height ? ImageOrientation.Landscape
+                        : photoSlot.Height > photoSlot.Width ? ImageOrientation.Portrait : ImageOrientation.Square;
                 }
                 else
                 {
-                    templateOrientation = template.CanvasWidth > template.CanvasHeight ? ImageOrientation.Landscape : ImageOrientation.Portrait;
+                    templateOrientation = template.CanvasWidth > template.CanvasHeight ? ImageOrientation.Landscape
+                        : template.CanvasHeight > template.CanvasWidth ? ImageOrientation.Portrait : ImageOrientation.Square;
                 }
 
                 if (templateOrientation == photoOrientation)

@@ -102,7 +102,9 @@ namespace VallaTro
                     }
                 }
 
-                _sonyProcess = new Process();
+                // An earlier bridge that exited on its own is released, and the new one may auto-start live view again.
+                lock (_stdinLock) { _sonyProcess?.Dispose(); _sonyProcess = new Process(); }
+                _liveViewAutoStarted = false;
                 _sonyProcess.StartInfo.FileName = exePath;
                 _sonyProcess.StartInfo.WorkingDirectory = workingDir;
                 _sonyProcess.StartInfo.UseShellExecute = false;
@@ -142,20 +144,32 @@ namespace VallaTro
                     }
                 };
 
-                _sonyProcess.Start();
+                try
+                {
+                    _sonyProcess.Start();
+                }
+                catch (Exception ex)
+                {
+                    _sonyProcess.Dispose();
+                    _sonyProcess = null; // the next StartBridge tries again
+                    OnCameraLog?.Invoke($"[VallaTro] ERROR: {Path.GetFileName(exePath)} could not be started: {ex.Message}");
+                    return;
+                }
                 _sonyProcess.BeginOutputReadLine();
                 _sonyProcess.BeginErrorReadLine(); // must drain stderr to avoid pipe deadlock
                 _sonyProcess.StandardInput.AutoFlush = true;
             }
         }
 
+        // The process is read and used under _stdinLock, under which StopBridge disposes it.
         public static void TakePhoto()
         {
-            if (_sonyProcess != null && !_sonyProcess.HasExited && _sonyProcess.StandardInput != null)
+            lock (_stdinLock)
             {
-                lock (_stdinLock)
+                var proc = _sonyProcess;
+                if (proc != null && !proc.HasExited && proc.StandardInput != null)
                 {
-                    _sonyProcess.StandardInput.WriteLine("shoot");
+                    proc.StandardInput.WriteLine("shoot");
                 }
             }
         }
@@ -187,7 +201,7 @@ namespace VallaTro
             }
             finally
             {
-                proc.Dispose();
+                lock (_stdinLock) { proc.Dispose(); }
             }
 
             _liveViewAutoStarted = false;
@@ -195,19 +209,27 @@ namespace VallaTro
 
         public static void StartLiveView()
         {
-            if (_sonyProcess != null && !_sonyProcess.HasExited)
+            lock (_stdinLock)
             {
-                lock (_stdinLock) { _sonyProcess.StandardInput.WriteLine("liveview_on"); }
-                LiveViewStreamer.StartStreaming();
+                var proc = _sonyProcess;
+                if (proc != null && !proc.HasExited)
+                {
+                    proc.StandardInput.WriteLine("liveview_on");
+                    LiveViewStreamer.StartStreaming();
+                }
             }
         }
 
         public static void StopLiveView()
         {
-            if (_sonyProcess != null && !_sonyProcess.HasExited && _sonyProcess.StandardInput != null)
+            lock (_stdinLock)
             {
-                lock (_stdinLock) { _sonyProcess.StandardInput.WriteLine("liveview_off"); }
-                LiveViewStreamer.StopStreaming();
+                var proc = _sonyProcess;
+                if (proc != null && !proc.HasExited && proc.StandardInput != null)
+                {
+                    proc.StandardInput.WriteLine("liveview_off");
+                    LiveViewStreamer.StopStreaming();
+                }
             }
         }
     }

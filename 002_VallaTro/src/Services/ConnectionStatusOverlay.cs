@@ -98,9 +98,9 @@ namespace VallaTro.Services
                 };
                 _timer.Tick += async (s, e) => await RefreshAsync();
                 _timer.Start();
+                NetworkChange.NetworkAvailabilityChanged += async (s, e) => await RefreshAsync(); // once, with the window
             });
 
-            NetworkChange.NetworkAvailabilityChanged += async (s, e) => await RefreshAsync();
             _ = RefreshAsync();
         }
 

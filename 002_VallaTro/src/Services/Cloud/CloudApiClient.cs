@@ -84,7 +84,7 @@ namespace VallaTro.Services.Cloud
         public static async Task<bool> UploadPrintAsync(string key, byte[] bytes)
         {
             var content = new ByteArrayContent(bytes);
-            content.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
+            content.Headers.ContentType = new MediaTypeHeaderValue(key.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "image/png" : "image/jpeg");
             return await SendAsync(NewRequest(HttpMethod.Put, "/api/upload?key=" + Uri.EscapeDataString(key), content)) == null;
         }
 
