@@ -49,7 +49,7 @@ namespace VallaTro
             {
                 return JsonSerializer.Deserialize<MainWindow.PrintTemplate>(File.ReadAllText(path)) ?? NewTemplate();
             }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
+            catch (Exception ex) when (ex is IOException || ex is JsonException)
             {
                 MessageBox.Show("The template could not be read, so a new one opens in its place.\n\n" + ex.Message, "Template Editor", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return NewTemplate();
