@@ -777,7 +777,7 @@ namespace VallaTro.Services
 
                     if (isInitialLoad || galleryChanged || photosRemoved) {{
                         // Initial load or removed photos: render all photos
-                        gallery.innerHTML = photos.map((photo, index) => `
+                        gallery.innerHTML = photos.map(photo => `
                             <div class=""photo-card"" onclick=""openPhoto('${{photo.url}}')"">
                                 <img src=""${{photo.url}}"" alt=""${{photo.name}}"" loading=""lazy"">
                             </div>
