@@ -705,13 +705,13 @@ namespace VallaTro
                                             if (templateEl.TryGetProperty("Name", out var nameEl) && !string.IsNullOrWhiteSpace(nameEl.GetString()))
                                                 templateName = string.Join("_", nameEl.GetString()!.Split(Path.GetInvalidFileNameChars()));
 
-                                            string turtlejetPath = Path.Combine(event_templatesFolder, templateName + ".json");
+                                            string templatePath = Path.Combine(event_templatesFolder, templateName + ".json");
                                             using (var ms = new MemoryStream())
                                             {
                                                 using (var writer = new Utf8JsonWriter(ms, new JsonWriterOptions { Indented = true }))
                                                     templateEl.WriteTo(writer);
-                                                File.WriteAllBytes(turtlejetPath, ms.ToArray());
-                                                CurrentEvent.TemplatePaths.Add(turtlejetPath);
+                                                File.WriteAllBytes(templatePath, ms.ToArray());
+                                                CurrentEvent.TemplatePaths.Add(templatePath);
                                             }
                                         }
                                     }

@@ -92,7 +92,7 @@ public static class LiveViewStreamer
         // Frame change detection — we'd rather not pay a BitmapImage allocation per loop tick.
         // Compare the length and a hash of the frame's bytes to detect new frames.
         int lastSize = 0;
-        long lastHeaderKey = 0;
+        long lastFrameHash = 0;
 
         // 5 MB upper bound for a single frame.
         var buffer = new byte[5 * 1024 * 1024];
@@ -115,14 +115,14 @@ public static class LiveViewStreamer
                 {
                     _accessor.ReadArray<byte>(4, buffer, 0, frameSize);
 
-                    long headerKey = 17; // cheap frame-change detector: JPEG headers are alike, so every byte counts
+                    long frameHash = 17; // cheap frame-change detector: JPEG headers are alike, so every byte counts
                     for (int i = 0; i < frameSize; i++)
-                        headerKey = headerKey * 31 + buffer[i];
+                        frameHash = frameHash * 31 + buffer[i];
 
-                    if (frameSize != lastSize || headerKey != lastHeaderKey)
+                    if (frameSize != lastSize || frameHash != lastFrameHash)
                     {
                         lastSize = frameSize;
-                        lastHeaderKey = headerKey;
+                        lastFrameHash = frameHash;
 
                         try
                         {
@@ -144,7 +144,7 @@ public static class LiveViewStreamer
                 }
                 else if (frameSize == 0)
                 {
-                    _frameCount++;
+                    _emptyPollCount++;
                 }
                 // else: size out of range; skip this tick
             }
@@ -162,5 +162,5 @@ public static class LiveViewStreamer
             Thread.Sleep(30);
         }
     }
-    private static int _frameCount;
+    private static int _emptyPollCount;
 }

@@ -13,7 +13,7 @@ namespace VallaTro
         // Set true before calling StartBridge() to use CanonCliBridge.exe (EDSDK)
         public static bool UseCanonBridge { get; set; } = false;
 
-        private static Process? _sonyProcess;
+        private static Process? _bridgeProcess;
 
         // Lock protecting stdin writes so concurrent callers (SFTP upload + user button)
         // can't interleave characters on the same pipe.
@@ -33,7 +33,7 @@ namespace VallaTro
             lock (_startLock)
             {
                 // Guard against double-call
-                if (_sonyProcess != null && !_sonyProcess.HasExited)
+                if (_bridgeProcess != null && !_bridgeProcess.HasExited)
                 {
                     return;
                 }
@@ -59,7 +59,7 @@ namespace VallaTro
                 }
 
                 // Re-check inside the lock after cleanup
-                if (_sonyProcess != null && !_sonyProcess.HasExited)
+                if (_bridgeProcess != null && !_bridgeProcess.HasExited)
                 {
                     return;
                 }
@@ -103,18 +103,18 @@ namespace VallaTro
                 }
 
                 // An earlier bridge that exited on its own is released, and the new one may auto-start live view again.
-                lock (_stdinLock) { _sonyProcess?.Dispose(); _sonyProcess = new Process(); }
+                lock (_stdinLock) { _bridgeProcess?.Dispose(); _bridgeProcess = new Process(); }
                 _liveViewAutoStarted = false;
-                _sonyProcess.StartInfo.FileName = exePath;
-                _sonyProcess.StartInfo.WorkingDirectory = workingDir;
-                _sonyProcess.StartInfo.UseShellExecute = false;
-                _sonyProcess.StartInfo.CreateNoWindow = true;
-                _sonyProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                _sonyProcess.StartInfo.RedirectStandardInput = true;
-                _sonyProcess.StartInfo.RedirectStandardOutput = true;
-                _sonyProcess.StartInfo.RedirectStandardError = true;
+                _bridgeProcess.StartInfo.FileName = exePath;
+                _bridgeProcess.StartInfo.WorkingDirectory = workingDir;
+                _bridgeProcess.StartInfo.UseShellExecute = false;
+                _bridgeProcess.StartInfo.CreateNoWindow = true;
+                _bridgeProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                _bridgeProcess.StartInfo.RedirectStandardInput = true;
+                _bridgeProcess.StartInfo.RedirectStandardOutput = true;
+                _bridgeProcess.StartInfo.RedirectStandardError = true;
 
-                _sonyProcess.OutputDataReceived += (s, e) => 
+                _bridgeProcess.OutputDataReceived += (s, e) => 
                 {
                     if (!string.IsNullOrEmpty(e.Data))
                     {
@@ -135,7 +135,7 @@ namespace VallaTro
                         }
                     }
                 };
-                _sonyProcess.ErrorDataReceived += (s, e) => 
+                _bridgeProcess.ErrorDataReceived += (s, e) => 
                 {
                     // Silently drain stderr so the pipe buffer doesn't fill and block the child.
                     if (!string.IsNullOrWhiteSpace(e.Data))
@@ -146,18 +146,18 @@ namespace VallaTro
 
                 try
                 {
-                    _sonyProcess.Start();
+                    _bridgeProcess.Start();
                 }
                 catch (Exception ex)
                 {
-                    _sonyProcess.Dispose();
-                    _sonyProcess = null; // the next StartBridge tries again
+                    _bridgeProcess.Dispose();
+                    _bridgeProcess = null; // the next StartBridge tries again
                     OnCameraLog?.Invoke($"[VallaTro] ERROR: {Path.GetFileName(exePath)} could not be started: {ex.Message}");
                     return;
                 }
-                _sonyProcess.BeginOutputReadLine();
-                _sonyProcess.BeginErrorReadLine(); // must drain stderr to avoid pipe deadlock
-                _sonyProcess.StandardInput.AutoFlush = true;
+                _bridgeProcess.BeginOutputReadLine();
+                _bridgeProcess.BeginErrorReadLine(); // must drain stderr to avoid pipe deadlock
+                _bridgeProcess.StandardInput.AutoFlush = true;
             }
         }
 
@@ -166,7 +166,7 @@ namespace VallaTro
         {
             lock (_stdinLock)
             {
-                var proc = _sonyProcess;
+                var proc = _bridgeProcess;
                 if (proc != null && !proc.HasExited && proc.StandardInput != null)
                 {
                     proc.StandardInput.WriteLine("shoot");
@@ -176,8 +176,8 @@ namespace VallaTro
 
         public static void StopBridge()
         {
-            var proc = _sonyProcess;
-            _sonyProcess = null;
+            var proc = _bridgeProcess;
+            _bridgeProcess = null;
             if (proc == null) return;
 
             try
@@ -211,7 +211,7 @@ namespace VallaTro
         {
             lock (_stdinLock)
             {
-                var proc = _sonyProcess;
+                var proc = _bridgeProcess;
                 if (proc != null && !proc.HasExited)
                 {
                     proc.StandardInput.WriteLine("liveview_on");
@@ -224,7 +224,7 @@ namespace VallaTro
         {
             lock (_stdinLock)
             {
-                var proc = _sonyProcess;
+                var proc = _bridgeProcess;
                 if (proc != null && !proc.HasExited && proc.StandardInput != null)
                 {
                     proc.StandardInput.WriteLine("liveview_off");
