@@ -93,7 +93,7 @@ namespace CanonCliBridge
             }
 
             // Pre-session setup: SaveTarget=Host
-            EDSDK.EdsSetPropertyData(_camera, (uint)EDSDK.PropID_SaveTo, 0, 4, (uint)EDSDK.EdsSaveTo.Host);
+            EDSDK.EdsSetPropertyData(_camera, EDSDK.PropID_SaveTo, 0, 4, (uint)EDSDK.EdsSaveTo.Host);
 
             EDSDK.EdsCapacity capacity = new EDSDK.EdsCapacity();
             capacity.NumberOfFreeClusters = int.MaxValue;
@@ -296,7 +296,7 @@ namespace CanonCliBridge
                     Console.WriteLine("[VallaTro] Suspending EVF for capture (budget body)...");
                     uint curDevice = 0;
                     EDSDK.EdsGetPropertyData(_camera, EDSDK.PropID_Evf_OutputDevice, 0, out curDevice);
-                    uint noEvf = curDevice & ~2u; // clear Evf bit
+                    uint noEvf = curDevice & ~((uint)EDSDK.EdsEvfOutputDevice.Evf);
                     EDSDK.EdsSetPropertyData(_camera, EDSDK.PropID_Evf_OutputDevice, 0, 4, noEvf);
                     Thread.Sleep(200); // let camera command queue drain before TakePicture
                 }
@@ -320,7 +320,7 @@ namespace CanonCliBridge
                     Console.WriteLine("[VallaTro] Resuming EVF after capture...");
                     uint curDevice = 0;
                     EDSDK.EdsGetPropertyData(_camera, EDSDK.PropID_Evf_OutputDevice, 0, out curDevice);
-                    EDSDK.EdsSetPropertyData(_camera, EDSDK.PropID_Evf_OutputDevice, 0, 4, curDevice | 2u);
+                    EDSDK.EdsSetPropertyData(_camera, EDSDK.PropID_Evf_OutputDevice, 0, 4, curDevice | (uint)EDSDK.EdsEvfOutputDevice.Evf);
                 }
             }
             else
@@ -348,7 +348,7 @@ namespace CanonCliBridge
         {
             Console.WriteLine("[Canon] Starting Live View...");
             
-            // 1. Ensure Evf_Mode is enabled
+            // Ensure Evf_Mode is enabled
             uint currentMode = 0;
             EDSDK.EdsGetPropertyData(_camera, EDSDK.PropID_Evf_Mode, 0, out currentMode);
             if (currentMode == 0)
