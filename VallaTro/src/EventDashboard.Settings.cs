@@ -512,11 +512,10 @@ namespace VallaTro
 
         private void BtnEventFolders_Click(object sender, RoutedEventArgs e)
         {
-            string baseFolder = @"C:\Photobooth\Events";
             try
             {
-                if (!System.IO.Directory.Exists(baseFolder)) System.IO.Directory.CreateDirectory(baseFolder);
-                System.Diagnostics.Process.Start("explorer.exe", baseFolder);
+                if (!System.IO.Directory.Exists(_eventsDir)) System.IO.Directory.CreateDirectory(_eventsDir);
+                System.Diagnostics.Process.Start("explorer.exe", _eventsDir);
             }
             catch (Exception ex) { MessageBox.Show("Could not open the folder: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error); }
         }

@@ -80,7 +80,7 @@ namespace VallaTro.Services
 
             try
             {
-                var httpRequest = new HttpRequestMessage(HttpMethod.Post, Cloud.CloudApiClient.BaseUrl + "/api/dashboard/generate-booth");
+                using var httpRequest = new HttpRequestMessage(HttpMethod.Post, Cloud.CloudApiClient.BaseUrl + "/api/dashboard/generate-booth");
                 httpRequest.Content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
                 
                 if (!string.IsNullOrEmpty(FirebaseAuthService.CurrentIdToken))
@@ -88,8 +88,7 @@ namespace VallaTro.Services
                     httpRequest.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", FirebaseAuthService.CurrentIdToken);
                 }
 
-                using var msg = httpRequest;
-                using var resp = await _http.SendAsync(msg);
+                using var resp = await _http.SendAsync(httpRequest);
                 var body = await resp.Content.ReadAsStringAsync();
 
                 if (!resp.IsSuccessStatusCode)

@@ -52,7 +52,7 @@ namespace VallaTro.Services
             string localIP = GetLocalIPAddress();
             bool bindingSuccess = false;
 
-            // Strategy 0: Bind to all network interfaces (+) - most permissive
+            // Strategy 1: Bind to all network interfaces (+) - most permissive
             if (!bindingSuccess)
             {
                 try
@@ -70,7 +70,7 @@ namespace VallaTro.Services
                 }
             }
 
-            // Strategy 1: Bind to local network IP specifically
+            // Strategy 2: Bind to local network IP specifically
             // This requires the firewall rule to be properly configured
             if (!bindingSuccess && localIP != "127.0.0.1")
             {
@@ -92,7 +92,7 @@ namespace VallaTro.Services
                 }
             }
 
-            // Strategy 2: Bind to localhost only (least network capability)
+            // Strategy 3: Bind to localhost only (least network capability)
             if (!bindingSuccess)
             {
                 try
