@@ -142,11 +142,7 @@ public static class LiveViewStreamer
                     }
                     // else: same frame as last tick; skip cleanly
                 }
-                else if (frameSize == 0)
-                {
-                    _emptyPollCount++;
-                }
-                // else: size out of range; skip this tick
+                // else: no frame, or size out of range; skip this tick
             }
             catch (FileNotFoundException)
             {
@@ -162,5 +158,4 @@ public static class LiveViewStreamer
             Thread.Sleep(30);
         }
     }
-    private static int _emptyPollCount;
 }
